@@ -1,0 +1,18 @@
+using System.Xml.Serialization;
+using CDM;
+using System.Reflection.Emit;
+using System.Dynamic;
+
+namespace CDM
+{
+    /// <summary>
+    /// Passed is 0, so an unset status reads as Passed, not Unknown.
+    /// </summary>
+    internal enum DCStatus
+    {
+        Passed = 0,
+        Failed,
+        Aborted,
+        Unknown,
+    };
+}
