@@ -1,5 +1,5 @@
 using System;
-using DataCollection;
+using static CDM.DataCollection;
 
 namespace CDM
 {

@@ -1,4 +1,4 @@
-using DataCollection;
+using static CDM.DataCollection;
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -8,6 +8,19 @@ namespace CDM
     public static class CDMOut
     {
         private static IniFile _resource_file = null;
+
+        /// <summary>
+        /// Message ids and error codes used by the manager itself.
+        /// </summary>
+        public static class MessageId
+        {
+            public const uint NO_SUBTEST_SELECTED = 990501;
+            public const uint UNHANDLED_CXX_EXCEPTION = 990502;
+            public const uint TEST_TERMINATED = 990503;
+            public const uint xSELECT_FROM_LIST_x = 990504;
+            public const uint __x = 990505;
+        }
+
         /// <summary>
         /// Matches ".exe" anywhere in the name, e.g. "diag.exe" becomes "diag.msg".
         /// </summary>
@@ -78,11 +91,10 @@ namespace CDM
         public static string getResourceString<ParamType>(uint id, ParamType p,
             string default_string = "", string locale = "")
         {
-            // Without a message file the default text is returned unformatted, with no %s
-            // substitution.
+            // Without a message file the default text is used, with the same %s substitution.
             if (_resource_file == null) // This can mean that .msg file for the diag doesn't exist
             {
-                return default_string;
+                return string_replace.Replace(default_string, p.ToString());
             }
             if (locale == "")
             {

@@ -1,4 +1,4 @@
-using DataCollection;
+using static CDM.DataCollection;
 using System;
 using System.Collections.Generic;
 using System.IO;

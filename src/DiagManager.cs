@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.IO;
 using System;
+using static CDM.CDMOut;
 
 namespace CDM
 {
