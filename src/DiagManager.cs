@@ -21,7 +21,7 @@ namespace CDM
         /// Static and never cleared, so runDiags can only be called once per process; a second call
         /// would throw on the duplicate Add of "subtest" and be reported as an unhandled failure.
         /// </summary>
-        private static Dictionary<string, BasicArg> _args = new Dictionary<string, BasicArg>();
+        private static Dictionary<string, BasicArg> _args = new Dictionary<string, BasicArg>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Initializes, receives, and passes necessary information to the subtest.
@@ -405,8 +405,7 @@ namespace CDM
 
         internal static bool hasOption(string optionname)
         {
-           // Lowercases the name, while getOption does not; the registered names include
-           // "ImageLocale", so hasOption("ImageLocale") is false.
+           // _args matches names without regard to case, so "imagelocale" finds "ImageLocale".
            return  _args.ContainsKey(optionname.ToLower());
         }
 

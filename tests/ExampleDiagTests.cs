@@ -348,5 +348,17 @@ namespace CDM.Tests
             Assert.Equal(0, code);
             Assert.EndsWith("EndOfTest\n", output);
         }
+
+        [Fact]
+        public void Job17_ImageLocaleIsAccepted()
+        {
+            Write("ExampleDiag.msg", "[pics]\n2002=" + WritePicture("pic.png") + "\n");
+
+            var (code, output) = Run("-subtest=prompt -text=Hi -image=missing.png -imagelocale=pics", pressReturnInWindow: true);
+
+            Assert.Equal(0, code);
+            Assert.Contains("\"-imagelocale=pics\"", output);
+            Assert.EndsWith("EndOfTest\n", output);
+        }
     }
 }
