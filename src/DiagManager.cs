@@ -253,8 +253,9 @@ namespace CDM
                             _diagnostics[selected_test].onTestFailed(e);
                             
                             // On the last attempt the exception goes to the outer handler, which
-                            // logs it; logging here as well would record the failure twice.
-                            if (i >= retries-1)
+                            // logs it; logging here as well would record the failure twice. A
+                            // termination goes on to onTestAborted first.
+                            if (i >= retries-1 && e.GetType() != typeof(TestTerminatedException))
                                 throw;
                             else
                             {
@@ -359,19 +360,29 @@ namespace CDM
                 //for all types of type subtest, instantiate them            
                 string path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
                 // Every DLL under the entry assembly's directory, subfolders included, is loaded;
-                // any failure to load or to instantiate drops the whole result to an empty array.
+                // a DLL that fails to load or a Diag that fails to instantiate is skipped.
                 foreach (string dll in Directory.GetFiles(path, "*.dll", SearchOption.AllDirectories))
                 {
-                    Assembly assembly = Assembly.LoadFrom(dll);
-                    foreach (Type t in assembly.GetTypes())
+                    try
                     {
-                        // Only direct subclasses of Diag match; a class deriving from another Diag
-                        // subclass is not picked up.
-                        if (t.BaseType == typeof(Diag))
+                        Assembly assembly = Assembly.LoadFrom(dll);
+                        foreach (Type t in assembly.GetTypes())
                         {
-                            if(!restrict_results || valid_diags.Contains(t.Name))
-                                results.Add((Diag) Activator.CreateInstance(t));
-                        }                           
+                            // Only direct subclasses of Diag match; a class deriving from another Diag
+                            // subclass is not picked up.
+                            if (t.BaseType == typeof(Diag))
+                            {
+                                if(!restrict_results || valid_diags.Contains(t.Name))
+                                {
+                                    try { results.Add((Diag) Activator.CreateInstance(t)); }
+                                    catch (Exception e) { CDMOut.Debug("Diagnostic call \"AvailableDiags\" skipped " + t.FullName + " with Exception " + e.Message); }
+                                }
+                            }                           
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        CDMOut.Debug("Diagnostic call \"AvailableDiags\" skipped " + dll + " with Exception " + e.Message);
                     }
                 }
                 return results.ToArray();

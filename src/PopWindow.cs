@@ -23,6 +23,7 @@ namespace CDM
 
             // Blocks until the window is closed by its button, by Enter or by the title bar.
             confirmDialog.ShowDialog();
+            confirmDialog.Dispose();
         }
 
         public static void CreateOkPromptWithPicture(string formText, uint promptID, string promptText, string buttonText, uint imageID, string imagePath)
@@ -30,6 +31,7 @@ namespace CDM
             Form confirmDialog = CustomPrompt(formText, promptID, promptText, buttonText, imageID, imagePath);
 
             confirmDialog.ShowDialog();
+            confirmDialog.Dispose();
         }
 
         public static Form CustomPrompt(string formText, uint promptID, string promptText, string buttonText, uint imageID, string imagePath)
@@ -43,6 +45,7 @@ namespace CDM
             myForm.StartPosition = FormStartPosition.CenterScreen;
             // Reading Handle forces the window handle to be created before the form is shown.
             SetForegroundWindow(myForm.Handle);
+            myForm.SuspendLayout();
 
             // Create a button
             Button myButton = AddButton(buttonText);
@@ -62,7 +65,7 @@ namespace CDM
                 myForm.Controls.Add(myPictureBox);
             }
 
-            myForm.SuspendLayout();
+            myForm.ResumeLayout(false);
 
             return myForm;
         }

@@ -334,6 +334,20 @@ namespace CDM.Tests
             Assert.Equal(0, code);
             Assert.Contains("Name of the test ( prompt )", output);
             Assert.Contains("-text=<string>   The text to show", output);
+
+            // A DLL that cannot be loaded, such as a native library, drops no subtest.
+            string native = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Exe), "native-" + Guid.NewGuid())).FullName;
+            try
+            {
+                File.WriteAllText(Path.Combine(native, "native.dll"), "not an assembly");
+                (code, output) = Run("-subtest=count");
+            }
+            finally
+            {
+                Directory.Delete(native, true);
+            }
+            Assert.Equal(0, code);
+            Assert.Contains("Counted 3 items", output);
         }
 
         [Fact]
