@@ -374,8 +374,14 @@ namespace CDM
                             {
                                 if(!restrict_results || valid_diags.Contains(t.Name))
                                 {
-                                    try { results.Add((Diag) Activator.CreateInstance(t)); }
-                                    catch (Exception e) { CDMOut.Debug("Diagnostic call \"AvailableDiags\" skipped " + t.FullName + " with Exception " + e.Message); }
+                                    try
+                                    {
+                                        results.Add((Diag) Activator.CreateInstance(t));
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        CDMOut.Debug("Diagnostic call \"AvailableDiags\" skipped " + t.FullName + " with Exception " + e.Message);
+                                    }
                                 }
                             }                           
                         }
