@@ -15,10 +15,10 @@ namespace CDM
         public static class MessageId
         {
             public const uint NO_SUBTEST_SELECTED = 990501;
-            public const uint UNHANDLED_CXX_EXCEPTION = 990502;
+            public const uint UNHANDLED_EXCEPTION = 990502;
             public const uint TEST_TERMINATED = 990503;
-            public const uint xSELECT_FROM_LIST_x = 990504;
-            public const uint __x = 990505;
+            public const uint SELECT_FROM_LIST = 990504;
+            public const uint PLAIN_TEXT = 990505;
         }
 
         /// <summary>

@@ -93,7 +93,7 @@ namespace CDM
                 if (isTestSelected && !_diagnostics.ContainsKey(selected_test))
                 {//we have selected a test that doesnt exist
 
-                    CDMOut.LogMessage(CDMOut.MessageId.xSELECT_FROM_LIST_x, String.Join(" | ", _diagnostics.Keys.ToArray()), CDMOutLogOption.Invalid);
+                    CDMOut.LogMessage(CDMOut.MessageId.SELECT_FROM_LIST, String.Join(" | ", _diagnostics.Keys.ToArray()), CDMOutLogOption.Invalid);
                 
                     throw new SubtestDoesNotExistException(selected_test);
                 }
@@ -217,9 +217,9 @@ namespace CDM
                     
 
                     foreach (BasicArg cd in _args.Values)
-                        CDMOut.LogMessage(CDMOut.MessageId.__x, cd.ToString(), CDMOutLogOption.Debug);
+                        CDMOut.LogMessage(CDMOut.MessageId.PLAIN_TEXT, cd.ToString(), CDMOutLogOption.Debug);
                     foreach (BasicArg ca in _diagnostics[selected_test].arguments())
-                        CDMOut.LogMessage(CDMOut.MessageId.__x, ca.ToString(), CDMOutLogOption.Debug);
+                        CDMOut.LogMessage(CDMOut.MessageId.PLAIN_TEXT, ca.ToString(), CDMOutLogOption.Debug);
 
                     // The option counts retries, not attempts, so one is added: the default of 3
                     // gives 4 attempts in total, and 0 gives a single attempt.
@@ -268,7 +268,7 @@ namespace CDM
                                 }
                                 else
                                 {
-                                    CDMOut.LogMessage(CDMOut.MessageId.__x, e.getCode() + " : " + e.Message, CDMOutLogOption.Warnings);
+                                    CDMOut.LogMessage(CDMOut.MessageId.PLAIN_TEXT, e.getCode() + " : " + e.Message, CDMOutLogOption.Warnings);
                                     DataCollection.LogFailedAttempt(e);
                                 }
                             }
@@ -278,7 +278,7 @@ namespace CDM
                 }
                 else
                 {//no test selected, write the invalid test to xml
-                    CDMOut.LogMessage(CDMOut.MessageId.xSELECT_FROM_LIST_x, String.Join(" | ", _diagnostics.Keys.ToArray()), CDMOutLogOption.Invalid);
+                    CDMOut.LogMessage(CDMOut.MessageId.SELECT_FROM_LIST, String.Join(" | ", _diagnostics.Keys.ToArray()), CDMOutLogOption.Invalid);
                     throw new CDMException(MessageId.NO_SUBTEST_SELECTED, "No subtest selected", null);
                 }
                 
@@ -304,7 +304,7 @@ namespace CDM
             catch (Exception e)
             {
                 //Exception not caught by CDMException... turn it into a CDM Exception 
-                CDMException ce = new CDMException(MessageId.UNHANDLED_CXX_EXCEPTION, e.ToString(), null);
+                CDMException ce = new CDMException(MessageId.UNHANDLED_EXCEPTION, e.ToString(), null);
                 DataCollection.LogFailedAttempt(ce);
                 DataCollection.WriteLog();
                 CDMOut.testFailed(ce);
@@ -324,7 +324,7 @@ namespace CDM
         internal class DiagnosticAlreadyExistsException : CDMException
         {
             public DiagnosticAlreadyExistsException(string value)
-                : base(MessageId.UNHANDLED_CXX_EXCEPTION, "CDMCoreError(DiagnosticAlreadyExists): diagnostic " + value + " has already been added to the manager.")
+                : base(MessageId.UNHANDLED_EXCEPTION, "CDMCoreError(DiagnosticAlreadyExists): diagnostic " + value + " has already been added to the manager.")
             { }
         }
         internal class SubtestDoesNotExistException : CDMException
