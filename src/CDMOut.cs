@@ -46,7 +46,7 @@ namespace CDM
 
             // An explicitly given message file takes priority and must exist, otherwise startup
             // fails.
-            string integratorMsgFileName = getIntergratorMsgFileFromCmdLine();
+            string integratorMsgFileName = getIntegratorMsgFileFromCmdLine();
             if (integratorMsgFileName != "")
             {
                 if (File.Exists(integratorMsgFileName))
@@ -144,11 +144,9 @@ namespace CDM
             return "x_nonui" + message_regex.Replace(AppDomain.CurrentDomain.FriendlyName, ".msg");
         }
         
-        internal static string getIntergratorMsgFileFromCmdLine()
+        internal static string getIntegratorMsgFileFromCmdLine()
         {            
-            string option = DiagManager.getOption<string>("integratormsgfile");
-            
-            return option;
+            return DiagManager.getOption<string>("integratormsgfile");
         }
 
         internal static void reportFailure(CDMException exceptionfound)
