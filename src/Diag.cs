@@ -149,10 +149,10 @@ namespace CDM
             string kill_file = Environment.GetEnvironmentVariable("ProgramData") + @"\MellaDor\IXVEVO Vision Hardware Diagnostics\kill.ctl";
             // A leading backslash makes this relative to the root of the current drive, not the
             // working directory.
-            string same_dir_stopController = @"\vision.ctl";
-            string same_dir_kill_file = @"\kill.ctl";
+            string root_stopController = @"\vision.ctl";
+            string root_kill_file = @"\kill.ctl";
             // This variant is relative to the current working directory.
-            string same_dir_kill_file2 = @".\kill.ctl";
+            string same_dir_kill_file = @".\kill.ctl";
 
             // The shared control file stops the test only when its text contains "terminate"; a
             // kill file stops it just by existing.
@@ -162,14 +162,14 @@ namespace CDM
                     return true;
             }
 
-            if (File.Exists(same_dir_stopController))
+            if (File.Exists(root_stopController))
             {
-                if (File.ReadAllText(same_dir_stopController).Contains("terminate"))
+                if (File.ReadAllText(root_stopController).Contains("terminate"))
                     return true;
             }
 
             // Any of the three kill file locations forces termination regardless of content.
-            if (File.Exists(same_dir_kill_file) || File.Exists(same_dir_kill_file2) || File.Exists(kill_file))
+            if (File.Exists(root_kill_file) || File.Exists(same_dir_kill_file) || File.Exists(kill_file))
             {
                 return true;
             }
@@ -181,20 +181,20 @@ namespace CDM
         /// </summary>
         public bool mustPause()
         {
-            string same_dir_stopController = @"\vision.ctl";
-            if (File.Exists(same_dir_stopController))
+            string root_stopController = @"\vision.ctl";
+            if (File.Exists(root_stopController))
             {
-                return File.ReadAllText(same_dir_stopController).Contains("pause");
+                return File.ReadAllText(root_stopController).Contains("pause");
             }
             return false;
         }
 
         public bool mustResume()
         {
-            string same_dir_stopController = @"\vision.ctl";
-            if (File.Exists(same_dir_stopController))
+            string root_stopController = @"\vision.ctl";
+            if (File.Exists(root_stopController))
             {
-                return File.ReadAllText(same_dir_stopController).Contains("resume");
+                return File.ReadAllText(root_stopController).Contains("resume");
             }
             return false;
         }
