@@ -187,14 +187,14 @@ namespace CDM
 
                 
 
-                XmlWriterSettings catalogSettings = new XmlWriterSettings();
+                XmlWriterSettings logSettings = new XmlWriterSettings();
                 CDMOut.Debug("testing");
                 // UTF-8 without a byte order mark, unlike the catalog output, which uses
                 // Encoding.UTF8.
-                catalogSettings.Encoding = new UTF8Encoding(false);
-                catalogSettings.NewLineHandling = NewLineHandling.Entitize;
-                catalogSettings.Indent = true;
-                using (XmlWriter writer = XmlWriter.Create(_filename, catalogSettings))
+                logSettings.Encoding = new UTF8Encoding(false);
+                logSettings.NewLineHandling = NewLineHandling.Entitize;
+                logSettings.Indent = true;
+                using (XmlWriter writer = XmlWriter.Create(_filename, logSettings))
                 {
                     finalxml.WriteTo(writer);
                 }
