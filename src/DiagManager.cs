@@ -216,10 +216,10 @@ namespace CDM
                     DataCollection.instantiate(AppDomain.CurrentDomain.FriendlyName, _diagnostics[selected_test], getOption<string>("datacollectionfile"));
                     
 
-                    foreach (BasicArg cd in _args.Values)
-                        CDMOut.LogMessage(CDMOut.MessageId.PLAIN_TEXT, cd.ToString(), CDMOutLogOption.Debug);
-                    foreach (BasicArg ca in _diagnostics[selected_test].arguments())
-                        CDMOut.LogMessage(CDMOut.MessageId.PLAIN_TEXT, ca.ToString(), CDMOutLogOption.Debug);
+                    foreach (BasicArg option in _args.Values)
+                        CDMOut.LogMessage(CDMOut.MessageId.PLAIN_TEXT, option.ToString(), CDMOutLogOption.Debug);
+                    foreach (BasicArg arg in _diagnostics[selected_test].arguments())
+                        CDMOut.LogMessage(CDMOut.MessageId.PLAIN_TEXT, arg.ToString(), CDMOutLogOption.Debug);
 
                     // The option counts retries, not attempts, so one is added: the default of 3
                     // gives 4 attempts in total, and 0 gives a single attempt.
