@@ -1,9 +1,6 @@
 using System;
-using Microsoft.Win32;
 using System.Xml;
 using System.Xml.Linq;
-using System.Reflection.Emit;
-using CDM;
 
 namespace CDM
 {

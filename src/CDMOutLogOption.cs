@@ -1,16 +1,3 @@
-using System.Xml.Serialization;
-using Microsoft.Win32;
-using System.Diagnostics;
-using System.Windows.Forms;
-using System.Resources;
-using System.Windows;
-using System.Xml.XPath;
-using System.Xml.Xsl;
-using CDM;
-using System.Xml.Schema;
-using System.Reflection.Emit;
-using System.Dynamic;
-
 namespace CDM
 {
     /// <summary>

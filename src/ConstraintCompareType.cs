@@ -1,6 +1,3 @@
-using Microsoft.Win32;
-using System.Reflection.Emit;
-
 namespace CDM
 {
     /// <summary>

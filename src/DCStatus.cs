@@ -1,8 +1,3 @@
-using System.Xml.Serialization;
-using CDM;
-using System.Reflection.Emit;
-using System.Dynamic;
-
 namespace CDM
 {
     /// <summary>
